@@ -25,7 +25,7 @@ public static class ImportFormatDetector
             // A Loop CSV export takes precedence over a Keep takeout, since both are zip archives.
             if (IsLoopCsvExport(content))
             {
-                return ImportFormat.LoopCsv;
+                return ImportFormat.LoopHabitTrackerBackupZip;
             }
 
             return IsGoogleKeepTakeout(content) ? ImportFormat.GoogleKeep : ImportFormat.Unknown;
@@ -35,7 +35,7 @@ public static class ImportFormatDetector
         {
             if (IsLoopDatabase(content))
             {
-                return ImportFormat.LoopDatabase;
+                return ImportFormat.LoopHabitTrackerDatabase;
             }
 
             return IsHabitifyDatabase(content) ? ImportFormat.HabitifyDatabase : ImportFormat.Unknown;

@@ -299,24 +299,24 @@ public class HabitNowImport(IStringLocalizer loc)
     switch (repeat)
     {
       case '1': // Specific weekdays
-        return (chosen, 1, Period.Week);
+        return (chosen, 1, Period.Weeks);
       case '2': // Period
         // The first character picks month ('1') or week and the rest is the count, so "13" means 3
         // times a month.
         if (parameter.Length > 1 && int.TryParse(parameter.AsSpan(1), out int every))
           return (Math.Max(1, every), 1,
-            parameter[0] == '1' ? Period.Month : Period.Week);
+            parameter[0] == '1' ? Period.Months : Period.Weeks);
         break;
       case '4': // Days of the month
-        return (chosen, 1, Period.Month);
+        return (chosen, 1, Period.Months);
       case '7': // Every some days
         if (int.TryParse(parameter, out int years))
-          return (1, Math.Max(1, years), Period.Day);
+          return (1, Math.Max(1, years), Period.Days);
         break;
     }
 
     // An unknown repeat, or a parameter that doesn't parse, falls back to once a day.
-    return (1, 1, Period.Day);
+    return (1, 1, Period.Days);
   }
 
   /// <summary>

@@ -246,14 +246,14 @@ public class HabitifyImport(IStringLocalizer loc)
             // e.g. weekDays-mon,wed,fri — that many times, each week
             var count = regularly["weekDays-".Length..]
                 .Split(',', StringSplitOptions.RemoveEmptyEntries).Length;
-            return (Math.Max(1, count), 1, Period.Week);
+            return (Math.Max(1, count), 1, Period.Weeks);
         }
         if (regularly is not null && regularly.StartsWith("dayInterval-")
             && int.TryParse(regularly.AsSpan("dayInterval-".Length), out var days))
         {
-            return (1, Math.Max(1, days), Period.Day);
+            return (1, Math.Max(1, days), Period.Days);
         }
-        return (1, 1, Period.Day);
+        return (1, 1, Period.Days);
     }
 
     /// <summary>

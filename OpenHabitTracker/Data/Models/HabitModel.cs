@@ -1,0 +1,97 @@
+using System.Numerics;
+
+namespace OpenHabitTracker.Data.Models;
+
+public class HabitModel : ContentModel
+{
+    public int RepeatCount { get; set; } = 1;
+
+    public int RepeatInterval { get; set; } = 1;
+
+    public Period RepeatPeriod { get; set; }
+
+    public Weekdays RepeatWeekdays { get; set; }
+
+    public MonthWeeks RepeatMonthWeeks { get; set; }
+
+    /// <summary>Day 1 of the month is bit 0, day 31 bit 30.</summary>
+    public int RepeatMonthDays { get; set; }
+
+    public Months RepeatMonths { get; set; }
+
+    public DisplayMetric DisplayMetric { get; set; }
+
+    public double TargetQuantity { get; set; } = 1;
+
+    public TimeOnly? Duration { get; set; }
+
+    public DateTime? StartAt { get; set; }
+
+    public TimeOnly? PlannedTime { get; set; }
+
+    public DateTime? LastTimeDoneAt { get; set; }
+
+    public List<ItemModel> Items { get; set; } = [];
+
+    public List<TimeModel> TimesDone { get; set; } = [];
+
+    /// <summary>
+    /// Where days are chosen, the repeat count follows them: the weekdays of a week; the days of
+    /// a month, or its weeks times weekdays; the months times days of a year.
+    /// </summary>
+    public void KeepRepeatCountInStep(bool save)
+    {
+        int weekdays = BitOperations.PopCount((uint)RepeatWeekdays);
+        int monthDays = BitOperations.PopCount((uint)RepeatMonthDays);
+        int count = RepeatPeriod switch
+        {
+            Period.Weeks => weekdays,
+            Period.Months when monthDays > 0 => monthDays,
+            Period.Months => BitOperations.PopCount((uint)RepeatMonthWeeks) * weekdays,
+            Period.Years => BitOperations.PopCount((uint)RepeatMonths) * monthDays,
+            _ => 0
+        };
+
+        if (count > 0)
+        {
+            RepeatCount = count;
+        }
+
+        if (save)
+        {
+            UpdatedAt = DateTime.Now;
+        }
+    }
+
+    /// <summary>The desired time between two completions.</summary>
+    public TimeSpan DesiredInterval => TimeSpan.FromDays(RepeatPeriod switch
+    {
+        Period.Weeks => 7,
+        Period.Months => 30,
+        Period.Years => 365,
+        _ => 1
+    } * Math.Max(1, RepeatInterval) / (double)Math.Max(1, RepeatCount));
+
+    /// <summary>
+    /// The time elapsed since the last completion (or since the habit was created) in percent of
+    /// the desired or of the average interval: under 80 on track, 80 to 100 due soon, 100 and over
+    /// overdue.
+    /// </summary>
+    public double GetRatio(Ratio ratio)
+    {
+        var elapsed = DateTime.Now - (LastTimeDoneAt ?? CreatedAt);
+        var interval = DesiredInterval;
+
+        if (ratio == Ratio.ElapsedToAverage && TimesDone.Count > 1)
+        {
+            var first = TimesDone.Min(x => x.StartedAt);
+            var last = TimesDone.Max(x => x.StartedAt);
+            if (last > first)
+            {
+                interval = (last - first) / (TimesDone.Count - 1);
+            }
+        }
+
+        return elapsed / interval * 100;
+    }
+}
