@@ -27,7 +27,8 @@ public class NoteModel : ContentModel
 {
     public string Content { get; set; } = string.Empty;
 
-    public string Markdown { get; set; } = string.Empty;
+    /// <summary>Whether the content is written in Markdown.</summary>
+    public bool Markdown { get; set; }
 }
 
 public class TaskModel : ContentModel
