@@ -146,7 +146,7 @@ namespace OpenHabitTracker.Blazor.Components
             ImportFormat.LoopHabitTrackerBackupZip => "Loop Habit Tracker (.zip)",
             ImportFormat.HabitNow => "HabitNow (.hn)",
             ImportFormat.Habitica => "Habitica (.json)",
-            ImportFormat.Habitify => "Habitify (.db)",
+            ImportFormat.HabitifyDatabase => "Habitify (.db)",
             _ => format.ToString()
         };
 

@@ -64,6 +64,7 @@ public class HabitModel : ContentModel
     }
 
     /// <summary>The desired time between two completions.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public TimeSpan DesiredInterval => TimeSpan.FromDays(RepeatPeriod switch
     {
         Period.Weeks => 7,
@@ -94,4 +95,44 @@ public class HabitModel : ContentModel
 
         return elapsed / interval * 100;
     }
+
+    /// <summary>
+    /// The runs of back-to-back repeats in which the habit reached its repeat count, longest first.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public List<Streak> AllStreaks
+    {
+        get
+        {
+            var interval = Math.Max(1, RepeatInterval);
+            var reached = TimesDone
+                .GroupBy(x => RepeatIndex(x.StartedAt) / interval)
+                .Where(x => x.Count() >= RepeatCount)
+                .OrderBy(x => x.Key)
+                .ToList();
+
+            var streaks = new List<Streak>();
+            for (int i = 0; i < reached.Count; i++)
+            {
+                int start = i;
+                while (i + 1 < reached.Count && reached[i + 1].Key == reached[i].Key + 1)
+                {
+                    i++;
+                }
+
+                streaks.Add(new Streak(reached[start].Min(x => x.StartedAt).Date, reached[i].Max(x => x.StartedAt).Date, i - start + 1));
+            }
+
+            return streaks.OrderByDescending(x => x.Count).ThenByDescending(x => x.From).ToList();
+        }
+    }
+
+    /// <summary>The number of the day, the week (from Monday), the month or the year of a date.</summary>
+    private long RepeatIndex(DateTime date) => RepeatPeriod switch
+    {
+        Period.Weeks => (date.Date.Ticks / TimeSpan.TicksPerDay) / 7,
+        Period.Months => date.Year * 12L + date.Month - 1,
+        Period.Years => date.Year,
+        _ => date.Date.Ticks / TimeSpan.TicksPerDay
+    };
 }

@@ -1,0 +1,3 @@
+namespace OpenHabitTracker.Dto;
+
+public record AccountResponse(string Username, string Email, bool IsAdministrator);
