@@ -27,6 +27,9 @@ public abstract class ContentSection<T> : ComponentBase where T : ContentModel
 
     protected bool IsCollapsed { get; set; }
 
+    /// <summary>Flipped on every change made in this section, for the components that follow them.</summary>
+    protected bool PageStateChanged { get; set; }
+
     protected T? Selected { get; set; }
 
     protected abstract IEnumerable<T> All { get; }
@@ -65,19 +68,19 @@ public abstract class ContentSection<T> : ComponentBase where T : ContentModel
         item.CategoryId = ClientState.Settings.SelectedCategoryId ?? 0;
         ClientState.Add(item);
         Selected = item;
-        ClientState.Save();
+        Saved();
     }
 
     protected void Save(T item)
     {
         item.UpdatedAt = DateTime.Now;
-        ClientState.Save();
+        Saved();
     }
 
     protected void SetCategory(T item, long categoryId)
     {
         ClientState.SetCategory(item, categoryId);
-        ClientState.Save();
+        Saved();
     }
 
     /// <summary>Moves the item to the trash.</summary>
@@ -85,6 +88,12 @@ public abstract class ContentSection<T> : ComponentBase where T : ContentModel
     {
         item.DeletedAt = DateTime.Now;
         Selected = null;
+        Saved();
+    }
+
+    protected void Saved()
+    {
         ClientState.Save();
+        PageStateChanged = !PageStateChanged;
     }
 }
