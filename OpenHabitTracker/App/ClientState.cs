@@ -6,7 +6,7 @@ namespace OpenHabitTracker.App;
 /// The running program's one state: the settings and the categories, notes, tasks and habits by id,
 /// each category's lists kept in step. It loads from and saves to one JSON data file.
 /// </summary>
-public class ClientState
+public partial class ClientState
 {
     private readonly string _path;
     private readonly Lock _lock = new();
@@ -30,20 +30,32 @@ public class ClientState
         if (File.Exists(path))
         {
             using var stream = File.OpenRead(path);
-            var backup = JsonBackup.Read(stream).GetAwaiter().GetResult();
-            Settings = backup.Settings ?? new SettingsModel();
-            foreach (var category in backup.Categories)
-            {
-                // A category with no title holds the items that have no category.
-                if (category.Title.Length > 0)
-                {
-                    Categories[category.Id] = category;
-                }
+            Load(stream);
+        }
+    }
 
-                category.Notes.ForEach(x => Notes[x.Id] = x);
-                category.Tasks.ForEach(x => Tasks[x.Id] = x);
-                category.Habits.ForEach(x => Habits[x.Id] = x);
+    /// <summary>A state that is never saved, read from a data file's content.</summary>
+    private ClientState(Stream stream)
+    {
+        _path = string.Empty;
+        Load(stream);
+    }
+
+    private void Load(Stream stream)
+    {
+        var backup = JsonBackup.Read(stream);
+        Settings = backup.Settings ?? new SettingsModel();
+        foreach (var category in backup.Categories)
+        {
+            // A category with no title holds the items that have no category.
+            if (category.Title.Length > 0)
+            {
+                Categories[category.Id] = category;
             }
+
+            category.Notes.ForEach(x => Notes[x.Id] = x);
+            category.Tasks.ForEach(x => Tasks[x.Id] = x);
+            category.Habits.ForEach(x => Habits[x.Id] = x);
         }
     }
 
@@ -53,18 +65,12 @@ public class ClientState
     {
         lock (_lock)
         {
-            var uncategorized = new CategoryModel
-            {
-                Notes = Notes.Values.Where(x => x.CategoryId == 0).ToList(),
-                Tasks = Tasks.Values.Where(x => x.CategoryId == 0).ToList(),
-                Habits = Habits.Values.Where(x => x.CategoryId == 0).ToList()
-            };
             var directory = Path.GetDirectoryName(Path.GetFullPath(_path))!;
             Directory.CreateDirectory(directory);
             var temporary = _path + ".tmp";
             using (var stream = File.Create(temporary))
             {
-                JsonBackup.Write(stream, new BackupFile { Settings = Settings, Categories = [uncategorized, .. Categories.Values] });
+                JsonBackup.Write(stream, Snapshot());
             }
 
             File.Move(temporary, _path, overwrite: true);
@@ -73,7 +79,17 @@ public class ClientState
         Changed?.Invoke();
     }
 
-    public void ReplaceSettings(SettingsModel settings) => Settings = settings;
+    /// <summary>The state in the data file's shape: the items with no category under a category with no title.</summary>
+    private BackupFile Snapshot()
+    {
+        var uncategorized = new CategoryModel
+        {
+            Notes = Notes.Values.Where(x => x.CategoryId == 0).ToList(),
+            Tasks = Tasks.Values.Where(x => x.CategoryId == 0).ToList(),
+            Habits = Habits.Values.Where(x => x.CategoryId == 0).ToList()
+        };
+        return new BackupFile { Settings = Settings, Categories = [uncategorized, .. Categories.Values] };
+    }
 
     /// <summary>Gives the item an id and puts it into its category.</summary>
     public void Add(ContentModel item)

@@ -21,8 +21,8 @@ public static class JsonBackup
         Converters = { new JsonStringEnumConverter() }
     };
 
-    public static async Task<BackupFile> Read(Stream stream)
-        => await JsonSerializer.DeserializeAsync<BackupFile>(stream, _options) ?? new BackupFile();
+    public static BackupFile Read(Stream stream)
+        => JsonSerializer.Deserialize<BackupFile>(stream, _options) ?? new BackupFile();
 
     public static void Write(Stream stream, BackupFile backup)
         => JsonSerializer.Serialize(stream, backup, _options);
