@@ -9,7 +9,9 @@ builder.WebHost.UseStaticWebAssets();
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddOpenHabitTracker(Path.Combine(builder.Environment.ContentRootPath, builder.Configuration["DataFile"] ?? "data/openhabittracker.json"));
-builder.Services.AddSingleton<IAuthFragment, AuthFragment>();
+builder.Services.AddAccounts(
+    Path.Combine(builder.Environment.ContentRootPath, builder.Configuration["AccountsFile"] ?? "data/accounts.json"),
+    builder.Configuration.GetSection("Administrator"));
 
 var app = builder.Build();
 

@@ -1,5 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using OpenHabitTracker.App;
 using OpenHabitTracker.Blazor;
@@ -18,7 +19,9 @@ public abstract class AppTest : BunitContext
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddOpenHabitTracker(DataFile);
-        Services.AddSingleton<IAuthFragment, AuthFragment>();
+        Services.AddAccounts(DataFile + ".accounts", new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Username"] = "admin", ["Email"] = "admin@localhost", ["Password"] = "secret" })
+            .Build());
     }
 
     protected ClientState State => Services.GetRequiredService<ClientState>();

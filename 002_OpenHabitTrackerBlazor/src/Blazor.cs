@@ -54,6 +54,9 @@ public interface IAuthFragment
 
 public interface IAccountService
 {
+    /// <summary>Whether this session has logged in and not out, even where its account has since ended the session.</summary>
+    bool IsLoggedIn { get; }
+
     /// <summary>The logged-in account, or null when there is none or its session is no longer valid.</summary>
     Task<OpenHabitTracker.Dto.AccountResponse?> GetAccount();
 
