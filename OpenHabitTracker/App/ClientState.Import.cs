@@ -27,10 +27,10 @@ public partial class ClientState
     }
 
     /// <summary>
-    /// Merges imported categories into the state and counts what it adds. A category matches by title (no title is no category); a note, task or habit by
-    /// title within its category; an item by title within its parent; a completion by its start,
-    /// or by its day where the options say so. Hidden categories end up hidden and imported
-    /// settings replace the current ones.
+    /// Merges imported categories into the state and counts what it adds. A category matches by
+    /// title (no title is no category); a note, task or habit by title within its category; an
+    /// item by title within its parent; a completion by its start, or by its day where the options
+    /// say so. Hidden categories end up hidden and imported settings replace the current ones.
     /// </summary>
     public ImportCounts Merge(List<CategoryModel> categories, SettingsModel? settings, MergeOptions options)
     {
