@@ -30,10 +30,10 @@ public static class QueryExtensions
     {
         var result = items.Where(x => x.DeletedAt is null);
 
-        if (!string.IsNullOrWhiteSpace(parameters.SearchTerm))
+        if (parameters.SearchTerm?.Trim() is { Length: > 0 } term)
         {
-            result = result.Where(x => x.Title.Contains(parameters.SearchTerm.Trim(), StringComparison.CurrentCultureIgnoreCase)
-                || x is NoteModel note && note.Content.Contains(parameters.SearchTerm.Trim(), StringComparison.CurrentCultureIgnoreCase));
+            result = result.Where(x => x.Title.Contains(term, StringComparison.CurrentCultureIgnoreCase)
+                || x is NoteModel note && note.Content.Contains(term, StringComparison.CurrentCultureIgnoreCase));
         }
 
         // Hidden categories are left out of the results; otherwise only the selected category is

@@ -125,7 +125,7 @@ public static class HabitStatistics
     } + (count == 1 ? "" : "s");
 
     /// <summary>A completion counts one, its quantity, or its duration in minutes.</summary>
-    public static double Value(HabitModel habit, TimeModel time) => habit.DisplayMetric switch
+    private static double Value(HabitModel habit, TimeModel time) => habit.DisplayMetric switch
     {
         DisplayMetric.Quantity => time.Quantity ?? 1,
         DisplayMetric.Time => time.CompletedAt is DateTime completed ? (completed - time.StartedAt).TotalMinutes : 0,
