@@ -54,6 +54,8 @@ public class StatisticsTests : AppTest
         weekly.DisplayMetric = DisplayMetric.Time;
         Assert.Equal(60, HabitStatistics.GetHistory(weekly, StatisticsPeriod.Week, DayOfWeek.Monday, _now).Sum(x => x.Value));
         Assert.Equal("1:00", HabitStatistics.Format(weekly, 60));
+        // A duration of a day or more keeps its whole hours.
+        Assert.Equal("30:40", HabitStatistics.Format(weekly, 1840));
     }
 
     [Fact]

@@ -103,7 +103,7 @@ public static class HabitStatistics
     public static string Format(HabitModel habit, double value) => habit.DisplayMetric switch
     {
         DisplayMetric.Quantity => value.ToString("0.##", CultureInfo.CurrentCulture),
-        DisplayMetric.Time => TimeSpan.FromMinutes(Math.Round(value)).ToString(@"h\:mm", CultureInfo.CurrentCulture),
+        DisplayMetric.Time => string.Format(CultureInfo.CurrentCulture, "{0}:{1:00}", (long)Math.Round(value) / 60, (long)Math.Round(value) % 60),
         _ => value.ToString("0", CultureInfo.CurrentCulture)
     };
 
