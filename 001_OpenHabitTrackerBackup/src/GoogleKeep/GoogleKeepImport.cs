@@ -75,6 +75,7 @@ public class GoogleKeepImport(IStringLocalizer loc)
             var updatedAt = FromMicroseconds(note.UserEditedTimestampUsec);
             var linked = note.Tasks.Select(x => tasks.TryGetValue(x.Id, out var task) ? task : default)
                                    .FirstOrDefault(x => x.Task is not null);
+            var scheduled = linked.Task?.ScheduledTime.FirstOrDefault(x => x.Current);
 
             if (linked.Recurrence is not null)
             {
@@ -88,7 +89,7 @@ public class GoogleKeepImport(IStringLocalizer loc)
                 SetRepeat(habit, linked.Recurrence.Schedule.Interval);
                 category.Habits.Add(habit);
             }
-            else if (note.ListContent is not null || linked.Task?.ScheduledTime.FirstOrDefault(x => x.Current) is not null)
+            else if (note.ListContent is not null || scheduled is not null)
             {
                 var task = new TaskModel
                 {
@@ -97,7 +98,7 @@ public class GoogleKeepImport(IStringLocalizer loc)
                     CreatedAt = createdAt,
                     UpdatedAt = updatedAt
                 };
-                if (linked.Task?.ScheduledTime.FirstOrDefault(x => x.Current) is { } scheduled)
+                if (scheduled is not null)
                 {
                     task.PlannedAt = scheduled.Start.Kind == DateTimeKind.Utc ? scheduled.Start.ToLocalTime() : scheduled.Start;
                 }

@@ -31,7 +31,7 @@ public static class HabitStatistics
         first = first > now ? now : first;
         var today = now.Date;
         var year = new DateTime(now.Year, 1, 1);
-        var quarter = new DateTime(now.Year, (now.Month - 1) / 3 * 3 + 1, 1);
+        var quarter = QuarterOf(now);
         var week = CalendarParams.GetFirstDayOfWeek(firstDayOfWeek, now);
 
         var (start, end, step, label) = period switch
@@ -79,7 +79,7 @@ public static class HabitStatistics
     public static List<TargetRow> GetTargetRows(HabitModel habit, DayOfWeek firstDayOfWeek, DateTime now)
     {
         var week = CalendarParams.GetFirstDayOfWeek(firstDayOfWeek, now);
-        var quarter = new DateTime(now.Year, (now.Month - 1) / 3 * 3 + 1, 1);
+        var quarter = QuarterOf(now);
         var year = new DateTime(now.Year, 1, 1);
 
         return new (StatisticsPeriod Period, DateTime Start, DateTime End)[]
@@ -166,4 +166,6 @@ public static class HabitStatistics
     }
 
     private static DateTime MonthOf(DateTime date) => new(date.Year, date.Month, 1);
+
+    private static DateTime QuarterOf(DateTime date) => new(date.Year, (date.Month - 1) / 3 * 3 + 1, 1);
 }
