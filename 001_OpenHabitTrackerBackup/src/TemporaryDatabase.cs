@@ -19,9 +19,17 @@ internal sealed class TemporaryDatabase : IDisposable
     {
         // A unique name per import prevents concurrent imports from overwriting each other's copy.
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
-        await using (var file = File.Create(path))
+        try
         {
-            await stream.CopyToAsync(file);
+            await using (var file = File.Create(path))
+            {
+                await stream.CopyToAsync(file);
+            }
+        }
+        catch
+        {
+            File.Delete(path);
+            throw;
         }
 
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder

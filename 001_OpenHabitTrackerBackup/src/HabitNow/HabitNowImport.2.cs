@@ -134,7 +134,7 @@ public class HabitNowImport(IStringLocalizer loc)
         // The counter name is appended to the title only for counter habits, as "Read (pages)".
         string countingName = fields.Length > 11 ? fields[11].Trim() : "";
         double parameter = fields.Length > 13 && double.TryParse(fields[13], NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : 0;
-        var (count, interval, period) = Frequency(aim, fields[10], fields.Length > 12 ? fields[12] : "");
+        var (count, interval, period) = Frequency(aim, fields.Length > 10 ? fields[10] : "", fields.Length > 12 ? fields[12] : "");
         HabitModel habit = new HabitModel
         {
             Title = countingName.Length > 0 && repeatType == '1' ? $"{fields[3].Trim()} ({countingName})" : fields[3].Trim(),
