@@ -13,7 +13,6 @@ public class HabitNowImport(IStringLocalizer loc)
 {
   public async Task<ImportedData> ReadDataFile(Stream stream)
   {
-    var categoryNames = new Dictionary<string, string>();
     var uncategorized = new CategoryModel();
     CategoryModel? archived = null;
     var categoriesById = new Dictionary<string, CategoryModel>();
@@ -33,7 +32,7 @@ public class HabitNowImport(IStringLocalizer loc)
         g => g.First()[1..].Split('|', StringSplitOptions.RemoveEmptyEntries));
 
     // A category id that appears twice makes ToDictionary throw.
-    categoryNames = sections.GetValueOrDefault('C', [])
+    var categoryNames = sections.GetValueOrDefault('C', [])
       .Select(x => x.Split(';'))
       .Where(x => x.Length >= 3)
       .ToDictionary(x => x[0],
@@ -303,15 +302,15 @@ public class HabitNowImport(IStringLocalizer loc)
       case '2': // Period
         // The first character picks month ('1') or week and the rest is the count, so "13" means 3
         // times a month.
-        if (parameter.Length > 1 && int.TryParse(parameter.AsSpan(1), out int every))
-          return (Math.Max(1, every), 1,
+        if (parameter.Length > 1 && int.TryParse(parameter.AsSpan(1), out int times))
+          return (Math.Max(1, times), 1,
             parameter[0] == '1' ? Period.Months : Period.Weeks);
         break;
       case '4': // Days of the month
         return (chosen, 1, Period.Months);
       case '7': // Every some days
-        if (int.TryParse(parameter, out int years))
-          return (1, Math.Max(1, years), Period.Days);
+        if (int.TryParse(parameter, out int every))
+          return (1, Math.Max(1, every), Period.Days);
         break;
     }
 

@@ -75,7 +75,7 @@ public class HabiticaImport
 
         // Each tag gets one category, created the first time it is used and added in that order.
         // Tasks without a known tag go to the untitled category.
-        CategoryModel CategoryOHT(JsonElement task)
+        CategoryModel CategoryOf(JsonElement task)
         {
             if (!task.TryGetProperty("tags", out JsonElement taskTags)
                 || taskTags.ValueKind != JsonValueKind.Array)
@@ -104,10 +104,10 @@ public class HabiticaImport
 
         // The offset is added and the kind set to Unspecified so the result is not read as UTC
         // later. With timezoneOffset -60, 10:30Z becomes 11:30.
-        DateTime Oht(DateTime utc) => DateTime.SpecifyKind(utc + offset, DateTimeKind.Unspecified);
+        DateTime Local(DateTime utc) => DateTime.SpecifyKind(utc + offset, DateTimeKind.Unspecified);
 
         // The day a scoring counts for, honouring the user's day start.
-        DateTime Day(DateTime utc) => (Oht(utc) - dayStart).Date;
+        DateTime Day(DateTime utc) => (Local(utc) - dayStart).Date;
 
         // A scoring at 02:00 local on the 5th with a day start of 4 hours counts for the 4th, and
         // is stored at noon of that day.
@@ -126,8 +126,8 @@ public class HabiticaImport
             {
                 Title = String(todo, "text")?.Trim() ?? string.Empty,
                 Items = Checklist(todo, doneAt: now),
-                CreatedAt = Date(todo, "createdAt") is DateTime createdAt ? Oht(createdAt) : now,
-                UpdatedAt = Date(todo, "updatedAt") is DateTime updatedAt ? Oht(updatedAt) : now
+                CreatedAt = Date(todo, "createdAt") is DateTime createdAt ? Local(createdAt) : now,
+                UpdatedAt = Date(todo, "updatedAt") is DateTime updatedAt ? Local(updatedAt) : now
             };
 
             // Reminder times, earliest first.
@@ -138,7 +138,7 @@ public class HabiticaImport
             // shifted due day.
             if (Date(todo, "date") is DateTime due)
             {
-                DateTime dueDay = Oht(due).Date;
+                DateTime dueDay = Local(due).Date;
 
                 // A reminder on the due day gives the time; otherwise the date-only sentinel.
                 task.PlannedAt = clockTimes.Where(x => x.Date == dueDay)
@@ -157,23 +157,23 @@ public class HabiticaImport
                 && done.ValueKind == JsonValueKind.True)
             {
                 task.CompletedAt = Date(todo, "dateCompleted") is DateTime completedAt
-                    ? Oht(completedAt) : task.UpdatedAt;
+                    ? Local(completedAt) : task.UpdatedAt;
             }
 
-            CategoryOHT(todo).Tasks.Add(task);
+            CategoryOf(todo).Tasks.Add(task);
         }
 
         foreach (JsonElement daily in Array(tasks, "dailys"))
         {
             (int timesPerPeriod, int everyX, Period period) = DailyFrequency(daily);
-            HabitModel habit = NewHabit(daily, now, Oht);
+            HabitModel habit = NewHabit(daily, now, Local);
             habit.RepeatCount = timesPerPeriod;
             habit.RepeatInterval = everyX;
             habit.RepeatPeriod = period;
             // StartAt must be set before SetDays, because the yearly case takes its month and day
             // from StartAt.
             habit.StartAt = Date(daily, "startDate") is DateTime start
-                ? (DateTime?)Oht(start).Date : null;
+                ? Local(start).Date : null;
             SetDays(habit, daily);
             // Daily checklist items are never marked done, because their checks reset each day.
             habit.Items = Checklist(daily, null);
@@ -192,22 +192,22 @@ public class HabiticaImport
                 .Select(Scored).ToList();
 
             Finish(habit);
-            CategoryOHT(daily).Habits.Add(habit);
+            CategoryOf(daily).Habits.Add(habit);
         }
 
         // Habits: each history entry counts its scorings up.
-        foreach (JsonElement görev in Array(tasks, "habits"))
+        foreach (JsonElement habitTask in Array(tasks, "habits"))
         {
-            HabitModel habit = NewHabit(görev, now, Oht);
+            HabitModel habit = NewHabit(habitTask, now, Local);
             // A missing scoredUp gives null, and null > 0 is false, so such entries are skipped.
             // An entry with scoredUp 3 adds three completions at the same noon moment.
-            habit.TimesDone = History(görev)
+            habit.TimesDone = History(habitTask)
                 .Where(x => Int(x, "scoredUp") > 0)
                 .SelectMany(ScoredUpDays)
                 .Select(Completion).ToList();
 
             Finish(habit);
-            CategoryOHT(görev).Habits.Add(habit);
+            CategoryOf(habitTask).Habits.Add(habit);
         }
 
         // Completions are matched against existing history by day only.
