@@ -98,7 +98,7 @@ public class HabitifyImport(IStringLocalizer loc)
         return new(categories, new()
         {
             MatchCompletionsByDay = true,
-            HiddenCategories = (IReadOnlyCollection<CategoryModel>)(archived is null ? [] : [archived])
+            HiddenCategories = archived is null ? [] : [archived]
         });
     }
 

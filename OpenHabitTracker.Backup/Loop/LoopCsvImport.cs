@@ -5,7 +5,7 @@ using CsvHelper.Configuration;
 using OpenHabitTracker.App;
 using OpenHabitTracker.Data;
 using OpenHabitTracker.Data.Models;
-using StringLocalizer = Microsoft.Extensions.Localization.IStringLocalizer;
+using Microsoft.Extensions.Localization;
 
 namespace OpenHabitTracker.Backup.Loop;
 
@@ -15,10 +15,10 @@ namespace OpenHabitTracker.Backup.Loop;
 /// </summary>
 public class LoopCsvImport
 {
-    private readonly StringLocalizer _loc;
+    private readonly IStringLocalizer _loc;
     private readonly CsvConfiguration _csvConfiguration;
 
-    public LoopCsvImport(StringLocalizer loc)
+    public LoopCsvImport(IStringLocalizer loc)
     {
         _loc = loc;
         // The invariant culture keeps numbers and dates in the export readable whatever the

@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 using OpenHabitTracker.App;
 using OpenHabitTracker.Data;
 using OpenHabitTracker.Data.Models;
-using StringLocalizer = Microsoft.Extensions.Localization.IStringLocalizer;
+using Microsoft.Extensions.Localization;
 
 namespace OpenHabitTracker.Backup.Loop;
 
@@ -19,9 +19,9 @@ public class LoopImport
     private const long YesManual = 2;
     private const long Skip = 3;
 
-    private readonly StringLocalizer _loc;
+    private readonly IStringLocalizer _loc;
 
-    public LoopImport(StringLocalizer loc)
+    public LoopImport(IStringLocalizer loc)
     {
         _loc = loc;
     }

@@ -79,13 +79,13 @@ public class QuantityModalComponent : ComponentBase
         builder.OpenElement(18, "h5");
         builder.AddAttribute(19, "id", "quantity-modal-title");
         builder.AddAttribute(20, "class", "modal-title");
-        builder.AddContent(21, (string)Loc["Quantity"]);
+        builder.AddContent(21, Loc["Quantity"]);
         builder.CloseElement();
         if (ShowCancel)
         {
             builder.OpenElement(22, "button");
             builder.AddAttribute(23, "class", "btn-close rounded-0");
-            builder.AddAttribute(24, "aria-label", (string)Loc["Cancel"]);
+            builder.AddAttribute(24, "aria-label", Loc["Cancel"]);
             builder.AddAttribute(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnCancel.InvokeAsync()));
             builder.CloseElement();
         }
@@ -118,7 +118,7 @@ public class QuantityModalComponent : ComponentBase
         builder.AddAttribute(42, "class", "btn btn-primary");
         builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnOK.InvokeAsync(_quantity)));
         builder.AddElementReferenceCapture(44, reference => _okButtonRef = reference);
-        builder.AddContent(45, (string)Loc["OK"]);
+        builder.AddContent(45, Loc["OK"]);
         builder.CloseElement();
         builder.CloseElement();
 

@@ -72,7 +72,7 @@ public class Menu : ComponentBase
         builder.AddAttribute(8, "aria-hidden", "true");
         builder.CloseElement();
         builder.AddContent(9, " ");
-        builder.AddContent(10, (string)Loc[label]);
+        builder.AddContent(10, Loc[label]);
         builder.CloseElement();
         builder.CloseRegion();
     }
