@@ -36,20 +36,20 @@ namespace OpenHabitTracker.Blazor.Components
             }
             else
             {
-                foreach (var x in _streaks)
+                foreach (var streak in _streaks)
                 {
                     __builder.OpenElement(10, "div");
                     __builder.AddAttribute(11, "class", "d-flex align-items-center gap-1 my-1");
                     // Keys each row by its streak, so rows are matched by streak rather than by
                     // position when the list changes. Blazor rejects two siblings with the same
                     // key.
-                    __builder.SetKey(x);
+                    __builder.SetKey(streak);
                     __builder.OpenElement(12, "small");
                     __builder.AddAttribute(13, "class", "text-nowrap");
                     __builder.AddAttribute(14, "style", "width: 5.5rem;");
                     // Short date in the current culture. The fixed width keeps the bars lined up
                     // across rows.
-                    __builder.AddContent(15, x.From.ToShortDateString());
+                    __builder.AddContent(15, streak.From.ToShortDateString());
                     __builder.CloseElement();
                     __builder.AddMarkupContent(16, "\n\n                    ");
                     __builder.OpenElement(17, "div");
@@ -60,24 +60,24 @@ namespace OpenHabitTracker.Blazor.Components
                     // Width is relative to the longest streak shown: counts 3 and 12 fill a
                     // quarter and the whole track. The guard keeps an all-zero list from dividing
                     // by zero.
-                    __builder.AddAttribute(22, "style", "width: " + ChartCss.Pct(_max > 0 ? (double)x.Count / _max : 0) + "%; height: 100%; opacity: 0.55;");
+                    __builder.AddAttribute(22, "style", "width: " + ChartCss.Pct(_max > 0 ? (double)streak.Count / _max : 0) + "%; height: 100%; opacity: 0.55;");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(23, "\n                        ");
                     __builder.OpenElement(24, "small");
                     __builder.AddAttribute(25, "class", "position-absolute top-0 start-0 end-0 text-center text-nowrap");
                     __builder.AddAttribute(26, "style", "font-size: 0.7rem; line-height: 18px;");
-                    __builder.AddContent(27, x.Count);
+                    __builder.AddContent(27, streak.Count);
                     __builder.AddContent(28, " ");
                     // The unit key depends on the count as well as the period, so the word can
                     // differ between one and several.
-                    __builder.AddContent(29, Loc[Data.Statistics.HabitStatistics.GetStreakUnitKey(Habit.RepeatPeriod, x.Count)]);
+                    __builder.AddContent(29, Loc[Data.Statistics.HabitStatistics.GetStreakUnitKey(Habit.RepeatPeriod, streak.Count)]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(30, "\n\n                    ");
                     __builder.OpenElement(31, "small");
                     __builder.AddAttribute(32, "class", "text-nowrap");
                     __builder.AddAttribute(33, "style", "width: 5.5rem;");
-                    __builder.AddContent(34, x.To.ToShortDateString());
+                    __builder.AddContent(34, streak.To.ToShortDateString());
                     __builder.CloseElement();
                     __builder.CloseElement();
                 }

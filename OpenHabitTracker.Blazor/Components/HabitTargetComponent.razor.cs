@@ -29,21 +29,21 @@ namespace OpenHabitTracker.Blazor.Components
             __builder.AddMarkupContent(5, "\n\n    ");
             __builder.OpenElement(6, "div");
             __builder.AddAttribute(7, "class", "py-3");
-            foreach (var c in _rows)
+            foreach (var row in _rows)
             {
                 __builder.OpenElement(8, "div");
                 __builder.AddAttribute(9, "class", "d-flex align-items-center gap-2 my-1");
                 __builder.OpenElement(10, "small");
                 __builder.AddAttribute(11, "class", "text-nowrap");
                 __builder.AddAttribute(12, "style", "width: 4.5rem;");
-                __builder.AddContent(13, Loc[PeriodLabel(c.Period)]);
+                __builder.AddContent(13, Loc[PeriodLabel(row.Period)]);
                 __builder.CloseElement();
                 // A row without a target gets no bar and no spoken label.
-                if (!c.Target.HasValue)
+                if (!row.Target.HasValue)
                 {
                     __builder.OpenElement(14, "small");
                     __builder.AddAttribute(15, "class", "flex-grow-1");
-                    __builder.AddContent(16, Data.Statistics.HabitStatistics.Format(Habit, c.Actual));
+                    __builder.AddContent(16, Data.Statistics.HabitStatistics.Format(Habit, row.Actual));
                     __builder.CloseElement();
                 }
                 else
@@ -55,15 +55,15 @@ namespace OpenHabitTracker.Blazor.Components
                     // With role img, readers announce this label instead of the inner bars and
                     // text. The label reads Target.Value, so it is built only in this branch,
                     // where a target exists.
-                    __builder.AddAttribute(21, "aria-label", RowAriaLabel(c));
+                    __builder.AddAttribute(21, "aria-label", RowAriaLabel(row));
                     __builder.OpenElement(22, "div");
                     __builder.AddAttribute(23, "class", "bg-primary");
-                    __builder.AddAttribute(24, "style", "width: " + ChartCss.Pct(Reached(c)) + "%; opacity: 0.55;");
+                    __builder.AddAttribute(24, "style", "width: " + ChartCss.Pct(Reached(row)) + "%; opacity: 0.55;");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(25, "\n                        ");
                     __builder.OpenElement(26, "div");
                     __builder.AddAttribute(27, "class", "bg-success");
-                    __builder.AddAttribute(28, "style", "width: " + ChartCss.Pct(Ahead(c)) + "%; opacity: 0.55;");
+                    __builder.AddAttribute(28, "style", "width: " + ChartCss.Pct(Ahead(row)) + "%; opacity: 0.55;");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(29, "\n\n                        ");
                     __builder.OpenElement(30, "small");
@@ -71,7 +71,7 @@ namespace OpenHabitTracker.Blazor.Components
                     __builder.AddAttribute(32, "style", "font-size: 0.75rem; line-height: 20px;");
                     // One localized format, with the value as first argument and the target as
                     // second.
-                    __builder.AddContent(33, Loc["Value of target", Data.Statistics.HabitStatistics.Format(Habit, c.Actual), Data.Statistics.HabitStatistics.Format(Habit, c.Target.Value)]);
+                    __builder.AddContent(33, Loc["Value of target", Data.Statistics.HabitStatistics.Format(Habit, row.Actual), Data.Statistics.HabitStatistics.Format(Habit, row.Target.Value)]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                 }
